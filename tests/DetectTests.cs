@@ -9,7 +9,8 @@ namespace Nebula.Launcher {
             return sample;
         }
 
-        private static string Found(PadCaptureReader.Sample baseline, PadCaptureReader.Sample now) {
+        // What Detect reports, as the start prints it.
+        internal static string Found(PadCaptureReader.Sample baseline, PadCaptureReader.Sample now) {
             InputSource source;
             return PadCaptureReader.Detect(baseline, now, out source) ? source.Kind + " " + source.Index : "nothing";
         }

@@ -32,11 +32,6 @@ namespace Nebula.Launcher {
             return sample;
         }
 
-        private static string Found(PadCaptureReader.Sample baseline, PadCaptureReader.Sample now) {
-            InputSource source;
-            return PadCaptureReader.Detect(baseline, now, out source) ? source.Kind + " " + source.Index : "nothing";
-        }
-
         [Fact]
         public void XInputReadScalesSticksAndTriggers() {
             using (PadFolder folder = new PadFolder()) {
@@ -46,7 +41,7 @@ namespace Nebula.Launcher {
                     PadCaptureReader.Sample now = reader.Read(1);
                     Assert.True(now.Connected);
                     Assert.Equal(new float[] { 1f, -1f, 0f, 0f, 1f, 0.2f }, now.Axes);
-                    Assert.Equal("Button 12", Found(baseline, now));
+                    Assert.Equal("Button 12", DetectTests.Found(baseline, now));
                 }
             }
         }
@@ -61,7 +56,7 @@ namespace Nebula.Launcher {
                     PadCaptureReader.Sample now = WaitFor(reader, 2, sample => sample.Buttons != 0);
                     Assert.Equal(0x2000, now.Buttons);
                     Assert.Equal(new float[] { 1f, -0.5f, 0f, 0f, 0f, 1f }, now.Axes);
-                    Assert.Equal("Button 13", Found(baseline, now));
+                    Assert.Equal("Button 13", DetectTests.Found(baseline, now));
                 }
             }
         }
@@ -75,7 +70,7 @@ namespace Nebula.Launcher {
                     PadCaptureReader.Sample now = WaitFor(reader, 3, sample => sample.Buttons != 0);
                     Assert.Equal(0x70000, now.Buttons);
                     Assert.Equal(new float[] { 1f, -0.5f, 0f, 0f, 1f, 0f }, now.Axes);
-                    Assert.Equal("Button 16", Found(baseline, now));
+                    Assert.Equal("Button 16", DetectTests.Found(baseline, now));
                 }
                 Assert.Empty(folder.Written(Pro2));
             }
