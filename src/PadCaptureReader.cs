@@ -507,16 +507,16 @@ namespace Nebula.Launcher {
             public ushort FeatureLength;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 17)]
             public ushort[] Reserved;
-            public ushort A;
-            public ushort B;
-            public ushort C;
-            public ushort D;
-            public ushort E;
-            public ushort F;
-            public ushort G;
-            public ushort H;
-            public ushort I;
-            public ushort J;
+            public ushort NumberLinkCollectionNodes;
+            public ushort NumberInputButtonCaps;
+            public ushort NumberInputValueCaps;
+            public ushort NumberInputDataIndices;
+            public ushort NumberOutputButtonCaps;
+            public ushort NumberOutputValueCaps;
+            public ushort NumberOutputDataIndices;
+            public ushort NumberFeatureButtonCaps;
+            public ushort NumberFeatureValueCaps;
+            public ushort NumberFeatureDataIndices;
         }
 
         private struct SpDeviceInterfaceData {
