@@ -183,7 +183,7 @@ namespace Nebula.Launcher {
                         }
                         // The path string starts right after the 4-byte cbSize field, at the same
                         // offset on both bitnesses.
-                        path = Marshal.PtrToStringUni(new IntPtr(detail.ToInt64() + 4L));
+                        path = Marshal.PtrToStringUni(detail + 4);
                     } finally {
                         Marshal.FreeHGlobal(detail);
                     }
